@@ -44,7 +44,7 @@ public class LevelGenerator : MonoBehaviour
     /// <summary>
     /// Replaces every object not kept by DontDestroyOnLoad with the one fixed level: the floor (top at y 0),
     /// a 1 m ledge whose face is 3 m ahead of the spawn, a 3 m wall beside it, the level points, the
-    /// enemies (not in the main menu) and the player at the origin facing +z.
+    /// enemies beside them (not in the main menu) and the player at the origin facing +z.
     /// </summary>
     public static void Generate()
     {
@@ -68,7 +68,7 @@ public class LevelGenerator : MonoBehaviour
             var director = new GameObject("Enemy Director").AddComponent<EnemyDirector>();
             director.AmountSetup();
             for (int i = 0; i < director.enemyListCurrent.Count; i++)
-                Enemy(director.enemyListCurrent[i].name, spots[i % spots.Count] + new Vector3(i / spots.Count * 2f, 0f, 0f));
+                Enemy(director.enemyListCurrent[i].name, spots[i % spots.Count] + new Vector3(3f + i / spots.Count * 2f, 0f, 0f));
         }
         Player();
         Cursor.lockState = SemiFunc.mainMenu ? CursorLockMode.None : CursorLockMode.Locked;

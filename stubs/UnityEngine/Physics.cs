@@ -153,8 +153,9 @@ namespace UnityEngine
             Raycast(start, end - start, out hit, (end - start).magnitude, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
             CastAll(origin, direction, radius, maxDistance, q);
+        /// <summary>As in Unity, the single cast does not report colliders that the sphere starts in.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
-            First(CastAll(origin, direction, radius, maxDistance, q), out hit);
+            First(CastAll(origin, direction, radius, maxDistance, q).Where(h => h.distance > 0f).ToArray(), out hit);
 
         /// <summary>
         /// The physics step: gravity, the body moved by its velocity, then pushed out of static solid

@@ -52,11 +52,22 @@ namespace ArcRaidersMod.Tests
         protected static BaseUnityPlugin Plugin => UnityEngine.Object.FindObjectsByType<BaseUnityPlugin>(FindObjectsSortMode.None).Single();
         protected string Log => log.ToString().Substring(logStart);
         protected static PlayerController Player => PlayerController.instance;
-        protected static GameObject Named(string name) => Engine.Objects.FirstOrDefault(o => o.name == name);
+        protected static GameObject Named(string name) => Engine.Objects.FirstOrDefault(o => o.name == name && o.activeInHierarchy);
         protected static void Wait(float seconds) => Engine.Run(seconds);
         protected static void Press(Key key) => Keyboard.current.Press(key);
         protected void Hold(Key key) { Keyboard.current.Hold(key); held.Add(key); }
         protected void Release(Key key) { Keyboard.current.Release(key); held.Remove(key); }
+
+        /// <summary>F8 spawns a drone and a crawler; the drone is taken away and the crawler moved to the spot.</summary>
+        protected static GameObject CrawlerAt(Vector3 at)
+        {
+            Press(Key.F8);
+            Wait(0.1f);
+            UnityEngine.Object.Destroy(Named("ArcSentryDrone"));
+            var crawler = Named("ArcCrawler");
+            crawler.transform.position = at;
+            return crawler;
+        }
 
         protected void Set<T>(string section, string key, T value)
         {

@@ -84,6 +84,8 @@ namespace ArcRaidersMod.Tests
         {
             Set("Robots", "SentryDrones", 0);
             Set("Robots", "Crawlers", 0);
+            // Open floor, away from the wall and the ledge.
+            Player.transform.position = new Vector3(-20f, 0f, -30f);
             Press(Key.F8);
             Engine.Frame();
             var drone = Robots("ArcSentryDrone").Single();
@@ -125,9 +127,7 @@ namespace ArcRaidersMod.Tests
         {
             Set("Robots", "DamageMultiplier", 2f);
             Player.playerAvatarScript.playerHealth.health = 45;
-            Press(Key.F8);
-            Wait(0.1f);
-            UnityEngine.Object.Destroy(Robots("ArcSentryDrone").Single());
+            CrawlerAt(new Vector3(2f, 0f, 8f));
             Wait(6f);
             Assert.Equal(0, Health);
             Assert.True(Player.playerAvatarScript.deadSet);
@@ -139,11 +139,7 @@ namespace ArcRaidersMod.Tests
         [Fact]
         public void Crawler_OffTheNavmesh_ChasesStraightAtThePlayer()
         {
-            Press(Key.F8);
-            Wait(0.1f);
-            UnityEngine.Object.Destroy(Robots("ArcSentryDrone").Single());
-            var crawler = Robots("ArcCrawler").Single();
-            crawler.transform.position = new Vector3(-10f, 5f, 0f);
+            var crawler = CrawlerAt(new Vector3(-10f, 5f, 0f));
             Wait(1f);
             Assert.Equal(5f, crawler.transform.position.y, 3);
             Assert.InRange(crawler.transform.position.x, -10f + 3.2f - 0.1f, -10f + 3.2f + 0.1f);

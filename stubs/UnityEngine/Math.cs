@@ -115,6 +115,7 @@ namespace UnityEngine
             float t = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
             return new Quaternion((m02 + m20) / t, (m12 + m21) / t, 0.25f * t, (m10 - m01) / t);
         }
+        public override string ToString() => FormattableString.Invariant($"({x:0.000}, {y:0.000}, {z:0.000}, {w:0.000})");
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {

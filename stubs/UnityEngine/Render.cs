@@ -74,7 +74,7 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true, receiveShadows = true;
+        public bool receiveShadows = true;
         public Material sharedMaterial;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
     }
@@ -87,7 +87,6 @@ namespace UnityEngine
         public float startWidth, endWidth;
         public int positionCount { get => points.Length; set => Array.Resize(ref points, value); }
         public void SetPosition(int index, Vector3 p) => points[index] = p;
-        public Vector3 GetPosition(int index) => points[index];
     }
 
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }

@@ -49,7 +49,6 @@ namespace UnityEngine
         internal bool kept;
         bool active = true;
         public string tag = "Untagged";
-        public int layer;
 
         public GameObject(string name)
         {
@@ -60,7 +59,6 @@ namespace UnityEngine
         public GameObject() : this("New Game Object") { }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
@@ -76,7 +74,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
@@ -167,7 +164,6 @@ namespace UnityEngine
         }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {

@@ -38,7 +38,6 @@ public class LevelGenerator : MonoBehaviour
         var go = new GameObject(name);
         go.transform.position = center;
         go.AddComponent<BoxCollider>().size = size;
-        go.AddComponent<MeshRenderer>();
     }
 
     /// <summary>

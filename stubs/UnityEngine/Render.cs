@@ -42,11 +42,8 @@ namespace UnityEngine
         static readonly Dictionary<string, string[]> builtIn = new Dictionary<string, string[]>
         {
             ["Standard"] = new[] { "_Color", "_MainTex", "_Metallic", "_Glossiness", "_EmissionColor" },
-            ["Legacy Shaders/Diffuse"] = new[] { "_Color", "_MainTex" },
             ["Sprites/Default"] = new[] { "_Color", "_MainTex" },
             ["Universal Render Pipeline/Lit"] = new[] { "_BaseColor", "_BaseMap", "_Metallic", "_Smoothness", "_EmissionColor" },
-            ["Universal Render Pipeline/Simple Lit"] = new[] { "_BaseColor", "_BaseMap", "_Smoothness", "_EmissionColor" },
-            ["HDRP/Lit"] = new[] { "_BaseColor", "_BaseColorMap", "_Metallic", "_Smoothness", "_EmissiveColor" },
         };
         public static Shader Find(string name) =>
             builtIn.TryGetValue(name, out var p) ? new Shader { name = name, properties = p } : null;

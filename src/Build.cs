@@ -132,8 +132,9 @@ namespace ArcRaidersMod
                 lr.endWidth = width * 0.4f;
                 lr.sharedMaterial = Mat(c, 3f);
                 lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                // The tracer removes itself after life seconds.
+                // The tracer and its material remove themselves after life seconds.
                 UnityEngine.Object.Destroy(go, life);
+                UnityEngine.Object.Destroy(lr.sharedMaterial, life);
             }
             catch (Exception e) { Extras.LogOnce("Tracer", e); }
         }
@@ -224,7 +225,7 @@ namespace ArcRaidersMod
     }
 
     /// <summary>
-    /// Grows from 30% to full size over 0.3 s, then destroys its object.
+    /// Grows from 30% to full size over 0.3 s, then destroys its object and its material.
     /// </summary>
     internal sealed class PuffFx : MonoBehaviour
     {
@@ -235,7 +236,7 @@ namespace ArcRaidersMod
             t += Time.deltaTime;
             float f = t / 0.3f;
             transform.localScale = Vector3.one * Size * Mathf.Lerp(0.3f, 1f, f);
-            if (f >= 1f) Destroy(gameObject);
+            if (f >= 1f) { Destroy(GetComponent<Renderer>().sharedMaterial); Destroy(gameObject); }
         }
     }
 }

@@ -131,7 +131,7 @@ namespace ArcRaidersMod.Tests
         }
 
         [Fact]
-        public void Shots_HurtTheGamesEnemies()
+        public void Shots_HurtTheGamesEnemies_AndTheirTracersAndPuffsFreeTheirMaterials()
         {
             var enemy = UnityEngine.Object.FindObjectsByType<EnemyHealth>(FindObjectsSortMode.None).First();
             enemy.transform.position = new Vector3(0f, 0.5f, 14f);
@@ -139,6 +139,11 @@ namespace ArcRaidersMod.Tests
             Fire();
             Assert.InRange(enemy.health, 100 - 8 * 14, 100 - 14);
             Assert.Equal(0, (100 - enemy.health) % 14);
+            var materials = Engine.Objects.Where(o => o.name == "ArcTracer" || o.name == "Sphere" && o.transform.parent == null)
+                .Select(o => o.GetComponent<Renderer>().sharedMaterial).ToList();
+            Assert.True(materials.Count > 8, "tracers and impact puffs");
+            Wait(0.5f);
+            Assert.All(materials, m => Assert.True(m == null, "a spent tracer's or puff's material is destroyed"));
             Equip(Key.Digit5);
         }
 

@@ -119,11 +119,11 @@ namespace ArcRaidersMod
 
             if (!ArcRaidersPlugin.VaultEnabled.Value || vaultCooldown > 0f) return;
 
-            PlayerAvatar el = pc.playerAvatarScript;
-            if (el == null) return;
-            if (Refl.Get<bool>(el, "isTumbling", false)) return;
-            if (Refl.Get<bool>(el, "deadSet", false)) return;
-            if (Refl.Get<bool>(el, "isDisabled", false)) return;
+            PlayerAvatar av = pc.playerAvatarScript;
+            if (av == null) return;
+            if (Refl.Get<bool>(av, "isTumbling", false)) return;
+            if (Refl.Get<bool>(av, "deadSet", false)) return;
+            if (Refl.Get<bool>(av, "isDisabled", false)) return;
             if (pc.Crawling) return;
 
             bool wants = SemiFunc.InputDown(InputKey.Jump);

@@ -78,9 +78,9 @@ namespace ArcRaidersMod
 
             try
             {
-                PlayerAvatar el = PlayerAvatar.instance;
+                PlayerAvatar av = PlayerAvatar.instance;
                 // Re-applied every Update while third person is active.
-                if (el != null && el.playerAvatarVisuals != null) el.playerAvatarVisuals.ShowSelfOverride(0.15f);
+                if (av != null && av.playerAvatarVisuals != null) av.playerAvatarVisuals.ShowSelfOverride(0.15f);
             }
             catch (System.Exception) { }
         }
@@ -91,11 +91,11 @@ namespace ArcRaidersMod
             try
             {
                 if (SemiFunc.IsMainMenu() || SemiFunc.MenuLevel()) return false;
-                PlayerAvatar el = PlayerAvatar.instance;
-                if (el == null || PlayerController.instance == null) return false;
-                if (Refl.Get<bool>(el, "deadSet", false)) return false;
-                if (Refl.Get<bool>(el, "spectating", false)) return false;
-                if (Refl.Get<bool>(el, "isDisabled", false)) return false;
+                PlayerAvatar av = PlayerAvatar.instance;
+                if (av == null || PlayerController.instance == null) return false;
+                if (Refl.Get<bool>(av, "deadSet", false)) return false;
+                if (Refl.Get<bool>(av, "spectating", false)) return false;
+                if (Refl.Get<bool>(av, "isDisabled", false)) return false;
                 return true;
             }
             catch (System.Exception) { return false; }

@@ -12,7 +12,7 @@ namespace ArcRaidersMod
     {
         private static readonly Dictionary<string, FieldInfo> cache = new Dictionary<string, FieldInfo>();
 
-        private static FieldInfo F(System.Type t, string name)
+        private static FieldInfo Field(System.Type t, string name)
         {
             // The key includes the type, and a null result is cached too, so a missing field is
             // looked up only once.
@@ -31,7 +31,7 @@ namespace ArcRaidersMod
             try
             {
                 if (o == null) return def;
-                FieldInfo f = F(o.GetType(), name);
+                FieldInfo f = Field(o.GetType(), name);
                 if (f == null) return def;
                 return (T)f.GetValue(o);
             }
@@ -43,7 +43,7 @@ namespace ArcRaidersMod
             try
             {
                 if (o == null) return;
-                FieldInfo f = F(o.GetType(), name);
+                FieldInfo f = Field(o.GetType(), name);
                 if (f != null) f.SetValue(o, value);
             }
             catch (System.Exception) { }

@@ -69,7 +69,7 @@ namespace ArcRaidersMod
             Vector3 crawlSpot = droneSpot + right * 2f;
             NavMeshHit h;
             // If no NavMesh lies within 6 units, the crawler keeps the unsnapped spot.
-            if (NavMesh.SamplePosition(crawlSpot, out h, 6f, ~0)) crawlSpot = h.position;
+            if (NavMesh.SamplePosition(crawlSpot, out h, 6f, NavMesh.AllAreas)) crawlSpot = h.position;
             Drone.Create(droneSpot - right * 2f + Vector3.up * 2f);
             Crawler.Create(crawlSpot);
             Extras.Log.LogInfo("Robots: spawned a drone and a crawler near the player.");
@@ -105,7 +105,7 @@ namespace ArcRaidersMod
                     p = center + new Vector3(off.x, 0f, off.y);
                 }
                 NavMeshHit h;
-                if (NavMesh.SamplePosition(p, out h, 6f, ~0)) p = h.position;
+                if (NavMesh.SamplePosition(p, out h, 6f, NavMesh.AllAreas)) p = h.position;
                 // The first DroneCount spawns are drones, lifted 1.8 above the ground point; the
                 // rest are crawlers.
                 if (k < drones) Drone.Create(p + Vector3.up * 1.8f);

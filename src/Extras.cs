@@ -125,8 +125,7 @@ namespace ArcRaidersMod
             var av = PlayerAvatar.instance;
             if (pc == null || av == null) return false;
             // A dead player gives no target, and pos stays at Vector3.zero.
-            bool dead = Refl.Get(av, "deadSet", false);
-            if (dead) return false;
+            if (Refl.Get(av, "deadSet", false)) return false;
             // Half a metre above the controller's origin.
             pos = pc.transform.position + Vector3.up * 0.5f;
             return true;

@@ -100,8 +100,7 @@ namespace ArcRaidersMod
                 if (spots.Count > 0) p = spots[UnityEngine.Random.Range(0, spots.Count)];
                 else
                 {
-                    Vector2 c = UnityEngine.Random.insideUnitCircle;
-                    Vector2 off = c.normalized * UnityEngine.Random.Range(22f, 40f);
+                    Vector2 off = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(22f, 40f);
                     p = center + new Vector3(off.x, 0f, off.y);
                 }
                 NavMeshHit h;
